@@ -1,0 +1,7 @@
+namespace Administration.Data.Contracts
+{
+    public interface IOrganisationDataService
+    {
+        Task<Guid?> GetOrganisationIdByReferenceAsync(string reference);
+    }
+}

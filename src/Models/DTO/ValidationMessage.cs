@@ -1,0 +1,8 @@
+namespace Administration.Data.Models.DTO
+{
+    public class ValidationMessage
+    {
+        public string MessageType { get; set; }
+        public string Message { get; set; }
+    }
+}
