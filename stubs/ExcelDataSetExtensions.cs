@@ -32,13 +32,12 @@ namespace ExcelDataReader
                 var firstRow = true;
                 while (reader.Read())
                 {
-                    var values = new object[reader.FieldCount];
-                    reader.GetValues(values);
+                    var values = Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i) ?? DBNull.Value).ToArray();
                     if (firstRow && useHeaderRow)
                     {
                         for (var i = 0; i < values.Length; i++)
                         {
-                            if (!string.IsNullOrEmpty(values[i]?.ToString()))
+                            if (values[i] != DBNull.Value)
                             {
                                 table.Columns[i].ColumnName = values[i].ToString();
                             }
@@ -46,7 +45,7 @@ namespace ExcelDataReader
                     }
                     else
                     {
-                        table.Rows.Add(values.Select(v => v ?? DBNull.Value).ToArray());
+                        table.Rows.Add(values);
                     }
                     firstRow = false;
                 }
