@@ -244,11 +244,9 @@ namespace Administration.Data.Services
                     var tenantLanguages = await _tenantDataService.GetTenantLanguages(Guid.Parse(tenantId));
                     var defaultLanguage = tenantLanguages.Where(x => x.Default).FirstOrDefault();
 
-                    // When ImportObject returns null, neither type test matches, so that record
-                    // gets no message at all.
-                    if (importedObject is User user)
+                    if (importObject is UserRecord userRecord)
                     {
-                        if (importedObject != null)
+                        if (importedObject is User user)
                         {
                             var message = new ImportReturnMessage
                             {
@@ -263,15 +261,15 @@ namespace Administration.Data.Services
                             var errorMessage = new ImportReturnMessage
                             {
                                 MessageType = "Error",
-                                Message = "Failed to create " + user.FirstName[defaultLanguage.Name] + " " + user.LastName[defaultLanguage.Name]
+                                Message = "Failed to create " + userRecord.FirstName[defaultLanguage.Name] + " " + userRecord.LastName[defaultLanguage.Name]
                             };
                             importResult.Messages.Add(errorMessage);
                         }
                     }
 
-                    if (importedObject is Group group)
+                    if (importObject is GroupRecord groupRecord)
                     {
-                        if (importedObject != null)
+                        if (importedObject is Group group)
                         {
                             var message = new ImportReturnMessage
                             {
@@ -286,7 +284,7 @@ namespace Administration.Data.Services
                             var errorMessage = new ImportReturnMessage
                             {
                                 MessageType = "Error",
-                                Message = "Failed to create " + group.Name[defaultLanguage.Name]
+                                Message = "Failed to create " + groupRecord.Name[defaultLanguage.Name]
                             };
                             importResult.Messages.Add(errorMessage);
                         }

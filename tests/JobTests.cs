@@ -157,6 +157,20 @@ namespace Administration.Tests
             Assert.Equal("No organisation can be found with this reference.", Assert.Single(Assert.Single(await Validate<GroupRecord>("groups", groups)).Messages).Message);
         }
 
+        [Fact]
+        public async Task ImportOfAUserWhoseIdNamesNoStoredUserGivesOneError()
+        {
+            var record = Assert.Single(await Validate<UserRecord>("users", await Template("users"))).ImportObject;
+            record.UserId = Guid.NewGuid();
+
+            var result = await Import("users", new[] { record });
+
+            var message = Assert.Single(result.Messages);
+            Assert.Equal("Error", message.MessageType);
+            Assert.Equal("Failed to create John (en) Doe (en)", message.Message);
+            Assert.Empty(result.ImportedObjects);
+        }
+
         private async Task<IXLWorksheet> Template(string records)
         {
             return await Sheet($"/api/import/template/{records}?tenantId={Tenant}");
