@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using System.Text;
 using System.Text.Json;
 
-// ExcelDataReader reads the code pages of older sheets through these encodings.
+// ExcelDataReader needs the code-page encodings registered, for .xlsx sheets too.
 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
 var builder = WebApplication.CreateBuilder(args);
