@@ -239,10 +239,11 @@ namespace Administration.Data.Services
                 {
                     var importedObject = await ImportObject(importObject, tenantId);
 
-                    // Languages are fetched again for every record. The default language picks
-                    // which translation appears in the messages.
+                    // Languages are fetched again for every record. The default language, or the
+                    // first one when none is marked default, picks which translation appears in
+                    // the messages.
                     var tenantLanguages = await _tenantDataService.GetTenantLanguages(Guid.Parse(tenantId));
-                    var defaultLanguage = tenantLanguages.Where(x => x.Default).FirstOrDefault();
+                    var defaultLanguage = tenantLanguages.Where(x => x.Default).FirstOrDefault() ?? tenantLanguages.FirstOrDefault();
 
                     if (importObject is UserRecord userRecord)
                     {

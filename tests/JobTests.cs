@@ -171,6 +171,19 @@ namespace Administration.Tests
             Assert.Empty(result.ImportedObjects);
         }
 
+        [Fact]
+        public async Task ImportWithNoDefaultLanguageNamesTheUserInTheFirstLanguage()
+        {
+            using (var scope = _factory.Services.CreateScope())
+            {
+                var dbContext = scope.ServiceProvider.GetRequiredService<EFCoreODataProvider>();
+                dbContext.TenantLanguages.Single(l => l.Default).Default = false;
+                dbContext.SaveChanges();
+            }
+
+            Assert.Equal("John (en) Doe (en)  successfully imported", Assert.Single((await ImportTemplateUsers()).Messages).Message);
+        }
+
         private async Task<IXLWorksheet> Template(string records)
         {
             return await Sheet($"/api/import/template/{records}?tenantId={Tenant}");
