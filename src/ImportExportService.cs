@@ -668,11 +668,11 @@ namespace Administration.Data.Services
             // The organisation role is matched by its Reference, but group roles below are matched
             // by their translated Name in any tenant language. The same sheet text can therefore
             // resolve differently in the two places.
-            var groupedRole = rolesInOrg.FirstOrDefault(x => x.Reference == userRecord.OrganisationRole);
-            if (groupedRole != null)
+            var organisationRole = rolesInOrg.FirstOrDefault(x => x.Reference == userRecord.OrganisationRole);
+            if (organisationRole != null)
             {
                 // With no match, RoleId keeps its previous value alongside the error.
-                userRecord.RoleId = groupedRole.RoleId;
+                userRecord.RoleId = organisationRole.RoleId;
             }
             else
             {
@@ -734,10 +734,10 @@ namespace Administration.Data.Services
             if (groupTypes.Count > 0)
             {
                 // The type name may match the type's name in any stored language.
-                var groupedType = groupTypes.FirstOrDefault(x => x.Name.Values.Contains(groupRecord.GroupTypeName));
-                if (groupedType != null)
+                var groupType = groupTypes.FirstOrDefault(x => x.Name.Values.Contains(groupRecord.GroupTypeName));
+                if (groupType != null)
                 {
-                    groupRecord.GroupTypeId = groupedType.GroupTypeId;
+                    groupRecord.GroupTypeId = groupType.GroupTypeId;
                 }
                 else
                 {
@@ -766,11 +766,11 @@ namespace Administration.Data.Services
                 // role for this user.
                 if (userImport.GroupRoleIdDictionary.Count > 0)
                 {
-                    foreach (var group in userImport.GroupRoleIdDictionary)
+                    foreach (var groupRole in userImport.GroupRoleIdDictionary)
                     {
-                        var tmpGroup = await _groupDataService.GetGroupById(group.Key);
-                        tmpGroup.GroupRoleId = group.Value;
-                        groups.Add(tmpGroup);
+                        var group = await _groupDataService.GetGroupById(groupRole.Key);
+                        group.GroupRoleId = groupRole.Value;
+                        groups.Add(group);
                     }
                 }
 
