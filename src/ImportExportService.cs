@@ -862,7 +862,6 @@ namespace Administration.Data.Services
 
             // Columns are written in the same order as the header loop in GenerateImportTemplate,
             // relying on the same property order and filter.
-            col = 1;
             foreach (var property in properties)
             {
                 if (property.GetCustomAttribute<ExcelIgnoreAttribute>() == null)
@@ -919,7 +918,6 @@ namespace Administration.Data.Services
                 exampleUser.LastName[language.Name] = $"Doe ({language.Name})";
             }
 
-            col = 1;
             foreach (var property in properties)
             {
                 if (property.GetCustomAttribute<ExcelIgnoreAttribute>() == null)
